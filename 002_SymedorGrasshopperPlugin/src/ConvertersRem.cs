@@ -6,6 +6,7 @@ using MathNet.Spatial.Euclidean;
 using Rhino.Geometry;
 using Models.Externals.Revit;
 using Models.Architecture.Common;
+using SpatialUtils;
 using CoordinateSystem = SpatialUtils.MathNet.Spatial.Euclidean.CoordinateSystem;
 
 namespace Symedor.GrasshopperPlugin
@@ -26,9 +27,9 @@ namespace Symedor.GrasshopperPlugin
         /// Returns four parallel lists, one entry per wall, each holding one item per opening in
         /// the same order.
         /// </summary>
-        public static (List<List<Line>> rhOpeningLines, List<List<String>> rhOpeningTypes,
-            List<List<string>> rhOpeningAssetsId, List<List<double>> rhOpeningHeights) GetWallOpenings
-            (CoordinateSystem bcs, float floorElevation, List<UnitWallDef2Revit> walls, float scaleFactor, int rounding)
+        public static (List<List<Line>> cs, List<List<String>> types,
+            List<List<string>> names, List<List<double>> z) GetWallOpenings
+            (CoordinateSystem bcs, float floorElevation, List<UnitWallDef2Revit> walls, float scaleFactor, int rounding = 3)
         {
 
             List<List<Line>> rhOpeningLines = new List<List<Line>>();
@@ -110,7 +111,7 @@ namespace Symedor.GrasshopperPlugin
             float floorElevation, 
             List<List<List<float>>> wallGeoms, 
             float scaleFactor, 
-            int rounding)
+            int rounding = 3)
         {
             // Each wall becomes a two-point segment at floor elevation using the first two points
             // of its geometry.
@@ -152,8 +153,8 @@ namespace Symedor.GrasshopperPlugin
                 return rh;
         }
 
-        public static List<(List<List<Line>> slabGeometries, int slabId)> GetSlabs(
-            CoordinateSystem bcs, List<SlabDefinitionV2> slabs, float scalFactor, int rounding)
+        public static List<(List<List<Line>> contours, int id)> GetSlabs(
+            CoordinateSystem bcs, List<SlabDefinitionV2> slabs, float scalFactor, int rounding = 3)
         {
             List<(List<List<Line>> slabGeometries, int slabId)> result = new List<(List<List<Line>> slabGeometries, int slabId)>();
 
@@ -201,7 +202,7 @@ namespace Symedor.GrasshopperPlugin
             return result;
         }
 
-        public static List<List<Line>> GetFloorContours(CoordinateSystem bcs, FloorDefinition floor, float scaleFactor, int rounding)
+        public static List<List<Line>> GetFloorContours(CoordinateSystem bcs, FloorDefinition floor, float scaleFactor, int rounding = 3)
         {
             // Roof floors take their outlines from Roofs instead of Contours; the two are never
             // combined.
@@ -219,7 +220,7 @@ namespace Symedor.GrasshopperPlugin
             return geomsContours;
         }
 
-        public static List<Line> GetContour(CoordinateSystem bcs, List<Position> contour, float scaleFactor, int rounding)
+        public static List<Line> GetContour(CoordinateSystem bcs, List<Position> contour, float scaleFactor, int rounding = 3)
         {
 
             var convertedC = ConvertersRem.TransformListOfPoints(contour, bcs, scaleFactor, rounding);

@@ -5,14 +5,12 @@ using System;
 using System.IO;
 using Models;
 using Models.Extensions;
-using Platform.Nemesis.DAL.Abstration;
 using Newtonsoft.Json;
 using Helper = Symedor.Shared.Helper;
 using System.Threading.Tasks;
 using SpatialUtils;
 using Newtonsoft.Json.Linq;
 using System.Net;
-using Symedor.SharedRhino.Models;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -50,8 +48,8 @@ namespace Symedor.SharedRhino
         private APIHelper()
         {
             // test
-            AccountBaseAddress = "https://account.test.example/";
-            ApiBaseAddress = "https://app.test.example/";
+            AccountBaseAddress = Environment.GetEnvironmentVariable("SYMEDOR_ACCOUNT_HOST") ?? "https://account.test.example/";
+            ApiBaseAddress = Environment.GetEnvironmentVariable("SYMEDOR_API_HOST") ?? "https://app.test.example/";
             SymedorSettings.AccExportHost = AccountBaseAddress;
             SymedorSettings.ExportHost = ApiBaseAddress;
             // The constructor also points the shared export settings at the same hosts.
@@ -266,7 +264,7 @@ namespace Symedor.SharedRhino
             consoleWriter("Disconnected!");
         }
 
-        public async Task<(List<string>, bool, HttpStatusCode)> UploadTemporary(List<string> files, CancellationToken token)
+        public async Task<(List<string>, bool, HttpStatusCode)> UploadTemporary(List<string> files, CancellationToken token = default)
         {
             var (client, request) = await InitClient(ApiBaseAddress, "api/common/upload");
             // Each file part is named after its file name, so two paths with the same name produce

@@ -1,7 +1,6 @@
 using MathNet.Spatial.Euclidean;
 using Models.Aggregate;
 using Models.Architecture.Common;
-using Models.Building.Residential;
 using Models.FloorPlan;
 using Models.FormWork;
 using Models.FramePlan;
@@ -17,11 +16,9 @@ using System.Linq;
 using Symedor.Shared;
 using Rhino;
 using Point = Models.Aggregate.Point;
-using Vector3 = SpatialUtils.Vector3;
 using Vector3d = Rhino.Geometry.Vector3d;
 using Line = Rhino.Geometry.Line;
 using Plane = Rhino.Geometry.Plane;
-using Vector3f = Models.Aggregate.Vector3f;
 using MathNet.Spatial;
 using Line2D = MathNet.Spatial.Euclidean.Line2D;
 using Line3D = SpatialUtils.MathNet.Spatial.Euclidean.Line3D;
@@ -630,7 +627,7 @@ namespace Symedor.SharedRhino
         /// Same as the scaled overload with factor 1; float vertex coordinates are widened to
         /// double.
         /// </summary>
-        public static SymedorMesh ConvertToSymedorMesh(Rhino.Geometry.Mesh mesh)
+        public static SymedorMesh ConvertToSymedorMesh(this Rhino.Geometry.Mesh mesh)
         {
             return new SymedorMesh()
             {

@@ -18,10 +18,10 @@ using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.Render;
 using Symedor.Shared;
 using Symedor.Shared.Models;
 using Symedor.SharedRhino;
+using Converters = Symedor.SharedRhino.Converters;
 
 namespace Symedor.SharedSignal
 {
@@ -452,8 +452,8 @@ namespace Symedor.SharedSignal
 
             if (!string.IsNullOrEmpty(meshData.Obj))
             {
-                await using var innerStream = new FileStream(Path.Combine(tmpFolder, nameObj), FileMode.Create);
-                await using var writer = new StreamWriter(innerStream);
+                using var innerStream = new FileStream(Path.Combine(tmpFolder, nameObj), FileMode.Create);
+                using var writer = new StreamWriter(innerStream);
 
                 await writer.WriteLineAsync(meshData.Obj);
                 writer.Flush();
@@ -478,8 +478,8 @@ namespace Symedor.SharedSignal
 
             if (!string.IsNullOrEmpty(meshData.Mtl))
             {
-                await using var innerStream = new FileStream(fullPathMtl, FileMode.Create);
-                await using var writer = new StreamWriter(innerStream);
+                using var innerStream = new FileStream(fullPathMtl, FileMode.Create);
+                using var writer = new StreamWriter(innerStream);
 
                 await writer.WriteLineAsync(meshData.Mtl);
                 writer.Flush();
@@ -562,7 +562,7 @@ namespace Symedor.SharedSignal
         private static bool IsInsideFolder(string baseFolder, string path)
         {
             var basePath = Path.GetFullPath(baseFolder);
-            if (!basePath.EndsWith(Path.DirectorySeparatorChar))
+            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 basePath += Path.DirectorySeparatorChar;
 
             return Path.GetFullPath(path).StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
@@ -603,7 +603,7 @@ namespace Symedor.SharedSignal
                 })
                 {
                     ObjectType = FileObjWriteOptions.GeometryType.Mesh,
-                    TrimCurveType = FileObjWriteOptions.CurveType.AsPolyline,
+                    TrimCurveType = FileObjWriteOptions.CurveType.Polyline,
                     ExportMaterialDefinitions = true,
                     UseDisplayColorForMaterial = true,
                     MapZtoY = false,
