@@ -475,8 +475,9 @@ namespace Symedor.SharedRhino
                 var block = building.Blocks.FirstOrDefault(o => o.Uuid == lc.BlockId);
                 if (block != null)
                 {
-                    // Container transform is applied inside the block transform.
-                    var currentBottomTransform = GetTransform(block, scFac) * GetTransform(lc, scFac);
+                    // Container transform is applied inside the block transform, and both inside
+                    // the building's.
+                    var currentBottomTransform = bTr * GetTransform(block, scFac) * GetTransform(lc, scFac);
                     foreach (var blRefId in lc.BlockToFloorToLayoutVarianMap)
                     {
                         var bl = building.Blocks.FirstOrDefault(o => o.GetId().Equals(blRefId.Key));

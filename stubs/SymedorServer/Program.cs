@@ -164,7 +164,7 @@ web.MapPost("/ReceiveMessage", async (DataMessage message, IHubContext<PluginHub
     return Results.Text(waiter.Task.Result ?? "", "application/json");
 });
 
-web.MapPost("/ConnectWeb", (ConnectionData data, IHubContext<PluginHub> hub) => SendToPlugin(hub, "ConnectWeb", data));
+web.MapPost("/ConnectWeb", (ConnectionData? data, IHubContext<PluginHub> hub) => SendToPlugin(hub, "ConnectWeb", data));
 
 web.MapPost("/Disconnect", (ConnectionData data, IHubContext<PluginHub> hub) => SendToPlugin(hub, "Disconnect", data));
 
