@@ -102,7 +102,7 @@ public class APISignalHelper
             CTS = null;
         }
         if (Helper.IsNotNull(PingingServer)) {
-            PingingServer.Dispose();
+            if (PingingServer.IsCompleted) PingingServer.Dispose();
             PingingServer = null;
         }
 
@@ -208,7 +208,7 @@ public class APISignalHelper
 
                 CTS = new CancellationTokenSource();
                 if (Helper.IsNotNull(PingingServer)) {
-                    PingingServer.Dispose();
+                    if (PingingServer.IsCompleted) PingingServer.Dispose();
                     PingingServer = null;
                 }
                 // Pings every five minutes while the singleton's token is not cancelled. Any ping
@@ -374,7 +374,7 @@ public class APISignalHelper
         }
 
         if (Helper.IsNotNull(PingingServer)) {
-            PingingServer.Dispose();
+            if (PingingServer.IsCompleted) PingingServer.Dispose();
             PingingServer = null;
         }
 
@@ -399,7 +399,7 @@ public class APISignalHelper
                     _instance.CTS.Dispose();
                 }
 
-                if (Helper.IsNotNull(_instance.PingingServer))
+                if (Helper.IsNotNull(_instance.PingingServer) && _instance.PingingServer.IsCompleted)
                     _instance.PingingServer.Dispose();
 
                 _instance.HubPlugin.StopAsync().GetAwaiter().GetResult();
