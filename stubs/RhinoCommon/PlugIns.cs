@@ -56,7 +56,7 @@ namespace Rhino.PlugIns
             {
                 Settings = PersistentSettings.Load(SettingsFile);
             }
-            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is IOException || ex is UnauthorizedAccessException)
+            catch (Exception ex) when (ex is Newtonsoft.Json.JsonException || ex is ArgumentException || ex is IOException || ex is UnauthorizedAccessException)
             {
                 RhinoApp.WriteLine("Settings of {0} not read: {1}", GetType().Name, ex.Message);
                 Settings = new PersistentSettings();

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Rhino.DocObjects;
+using Newtonsoft.Json;
 using Rhino.Geometry;
 
 namespace Rhino
@@ -287,132 +288,21 @@ namespace Rhino
         internal void Save(string path)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            var sb = new StringBuilder("{");
-            bool first = true;
-            foreach (var pair in values.OrderBy(p => p.Key, StringComparer.Ordinal))
-            {
-                sb.Append(first ? "\n  " : ",\n  ").Append(Quote(pair.Key)).Append(": ").Append(Quote(pair.Value));
-                first = false;
-            }
-            sb.Append("\n}\n");
-            File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
+            File.WriteAllText(path, JsonConvert.SerializeObject(values, Formatting.Indented), new UTF8Encoding(false));
         }
 
         internal static PersistentSettings Load(string path)
         {
             var settings = new PersistentSettings();
-            if (!File.Exists(path))
+            if (File.Exists(path))
             {
-                return settings;
-            }
-            string text = File.ReadAllText(path);
-            int i = 0;
-            Expect(text, ref i, '{');
-            SkipSpace(text, ref i);
-            if (i < text.Length && text[i] == '}')
-            {
-                return settings;
-            }
-            while (true)
-            {
-                string key = ReadString(text, ref i);
-                Expect(text, ref i, ':');
-                SkipSpace(text, ref i);
-                if (string.CompareOrdinal(text, i, "null", 0, 4) == 0)
+                var saved = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path));
+                foreach (var pair in saved ?? new Dictionary<string, string>())
                 {
-                    i += 4;
-                }
-                else
-                {
-                    settings.SetString(key, ReadString(text, ref i));
-                }
-                SkipSpace(text, ref i);
-                if (i < text.Length && text[i] == ',')
-                {
-                    i++;
-                    continue;
-                }
-                Expect(text, ref i, '}');
-                return settings;
-            }
-        }
-
-        private static string Quote(string s)
-        {
-            var sb = new StringBuilder("\"");
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < ' ')
-                        {
-                            sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        }
-                        else
-                        {
-                            sb.Append(c);
-                        }
-                        break;
+                    settings.SetString(pair.Key, pair.Value);
                 }
             }
-            return sb.Append('"').ToString();
-        }
-
-        private static void SkipSpace(string s, ref int i)
-        {
-            while (i < s.Length && char.IsWhiteSpace(s[i]))
-            {
-                i++;
-            }
-        }
-
-        private static void Expect(string s, ref int i, char c)
-        {
-            SkipSpace(s, ref i);
-            if (i >= s.Length || s[i] != c)
-            {
-                throw new FormatException($"Settings file: '{c}' expected at {i}.");
-            }
-            i++;
-        }
-
-        private static string ReadString(string s, ref int i)
-        {
-            Expect(s, ref i, '"');
-            var sb = new StringBuilder();
-            while (i < s.Length && s[i] != '"')
-            {
-                char c = s[i++];
-                if (c == '\\' && i < s.Length)
-                {
-                    char e = s[i++];
-                    switch (e)
-                    {
-                        case 'n': sb.Append('\n'); break;
-                        case 'r': sb.Append('\r'); break;
-                        case 't': sb.Append('\t'); break;
-                        case 'b': sb.Append('\b'); break;
-                        case 'f': sb.Append('\f'); break;
-                        case 'u':
-                            sb.Append((char)int.Parse(s.Substring(i, 4), NumberStyles.HexNumber));
-                            i += 4;
-                            break;
-                        default: sb.Append(e); break;
-                    }
-                }
-                else
-                {
-                    sb.Append(c);
-                }
-            }
-            Expect(s, ref i, '"');
-            return sb.ToString();
+            return settings;
         }
     }
 }
