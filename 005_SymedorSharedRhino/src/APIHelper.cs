@@ -150,6 +150,9 @@ namespace Symedor.SharedRhino
             request = new RestRequest("/api/user/info");
             request.AddHeader("Authorization", "Bearer " + login.Access_Token);
             res = await client.ExecuteAsync(request);
+            if (res.StatusCode != System.Net.HttpStatusCode.OK || string.IsNullOrEmpty(res.Content))
+                return (false, resString + "Cannot read the user info: " + res.StatusCode);
+
             var profile = JsonConvert.DeserializeObject<Profile>(res.Content);
             SymedorSettings.Email = email;
             SymedorSettings.UserId = profile.Id;
@@ -291,7 +294,7 @@ namespace Symedor.SharedRhino
             var (client, request) = await InitClient(ApiBaseAddress, $"api/common/temp/{fileName}");
             request.Method = Method.Get;
             // A null stream means nothing was downloaded, and the caller receives an empty string.
-            var stream = await client.DownloadStreamAsync(request);
+            using var stream = await client.DownloadStreamAsync(request);
             if (stream == null) return string.Empty;
             try
             {

@@ -274,7 +274,7 @@ namespace Symedor.SharedRhino
             {
 
                 #region TEST
-                using (var fs = new FileStream(@"d:\DownloadBuilding.json", FileMode.Create))
+                using (var fs = new FileStream(Path.Combine(Path.GetTempPath(), "DownloadBuilding.json"), FileMode.Create))
                 {
                     var writer = new StreamWriter(fs);
                     var jsonMsg = Newtonsoft.Json.JsonConvert.SerializeObject(message.Data, Newtonsoft.Json.Formatting.None, new Newtonsoft.Json.JsonSerializerSettings
@@ -458,14 +458,24 @@ namespace Symedor.SharedRhino
             else
             {
                 RhinoApp.WriteLine($"Importing obj file: {fullPathObj}");
-                var rc =FileObj.Read(fullPathObj,
-                    RhinoDoc.ActiveDoc, new FileObjReadOptions(new FileReadOptions()
-                    {
-                        BatchMode = true,
-                        ImportMode = true,
-                        ScaleGeometry = true,
-                        UseScaleGeometry = true
-                    }));
+                var rc = false;
+                _ctx.Send(state =>
+                {
+                    rc =FileObj.Read(fullPathObj,
+                        RhinoDoc.ActiveDoc, new FileObjReadOptions(new FileReadOptions()
+                        {
+                            BatchMode = true,
+                            ImportMode = true,
+                            ScaleGeometry = true,
+                            UseScaleGeometry = true
+                        }));
+                }, null);
+
+                if (!rc)
+                {
+                    resultData = "{ Error: \"Cannot import the obj file...\"}";
+                    return (resultData, returnCode);
+                }
 
                 resultData = "{ Message: \"Meshes are imported.\"}";
                 returnCode = ResultCode.Ok.ToString();
@@ -631,6 +641,12 @@ namespace Symedor.SharedRhino
                     var fullPathMsh = Path.Combine(temporaryDir, fileName);
                     Symedor.Shared.FileUtils.WriteJson(symedorMeshList, fullPathMsh);
                     var (rc, succeed, httpCode) = await APIHelper.Instance.UploadTemporary(new List<string> { fullPathMsh });
+                    if (!succeed)
+                    {
+                        resultData = "{ Error: \"Cannot upload all files to S3...\"}";
+                        return (resultData, returnCode);
+                    }
+
                     resultData = Symedor.Shared.Helper.AsJson(new MeshData2<SymedorMesh>
                     {
                         meshesFileName = rc.FirstOrDefault()

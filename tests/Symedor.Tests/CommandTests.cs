@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -37,12 +38,17 @@ namespace Symedor.Tests
             this.host = host;
         }
 
+        private static DataMessage Message(string command, object data = null) => new DataMessage
+        {
+            Command = command,
+            Data = data as string ?? JsonConvert.SerializeObject(data ?? new { })
+        };
+
         private static Task<(string returnMessage, string returnCode)> Send(string command, object data = null) =>
-            SymedorCommand.Instance.SharedRhinoInterop.CommandProcessor(new DataMessage
-            {
-                Command = command,
-                Data = data as string ?? JsonConvert.SerializeObject(data ?? new { })
-            });
+            SymedorCommand.Instance.SharedRhinoInterop.CommandProcessor(Message(command, data));
+
+        /// <summary>The other version of the interop, in 005.</summary>
+        private SharedRhinoInterop Interop005 => new SharedRhinoInterop(host.Ui);
 
         private static async Task<JToken> SendOk(string command, object data = null)
         {
@@ -51,14 +57,14 @@ namespace Symedor.Tests
             return JToken.Parse(message);
         }
 
-        /// <summary>Runs the command with the hub's maximum message size lowered to a few bytes.</summary>
-        private static async Task<JToken> SendPastMaximumSize(string command)
+        /// <summary>Sends with the hub's maximum message size lowered to a few bytes.</summary>
+        private static async Task<T> PastMaximumSize<T>(Func<Task<T>> send)
         {
             long saved = ConnectionData.MaximumReceiveMessageSize;
             ConnectionData.MaximumReceiveMessageSize = 50;
             try
             {
-                return await SendOk(command);
+                return await send();
             }
             finally
             {
@@ -168,10 +174,23 @@ namespace Symedor.Tests
         {
             host.EnsureConnected();
             NewDoc().Objects.Add(Square(2000));
-            var answer = await SendPastMaximumSize("UploadMesh");
+            var answer = await PastMaximumSize(() => SendOk("UploadMesh"));
             Assert.Empty(answer["meshes"]);
             var stored = JToken.Parse(Download((string)answer["meshesFileName"]));
             Assert.Equal(Rectangle(2, 2).Select(p => new[] { p[0], p[1], 0 }), Points(stored[0]["vertices"], "x", "y", "z"));
+
+            // An upload the API refuses is answered as a failure.
+            string token = SymedorSettings.AccessToken;
+            SymedorSettings.AccessToken = "refused";
+            try
+            {
+                Assert.Equal("Bad", (await PastMaximumSize(() => Send("UploadMesh"))).returnCode);
+                Assert.Equal("Bad", (await PastMaximumSize(() => Interop005.UploadMesh(Message("UploadMesh"), false))).Item2);
+            }
+            finally
+            {
+                SymedorSettings.AccessToken = token;
+            }
         }
 
         [Fact]
@@ -194,7 +213,7 @@ namespace Symedor.Tests
         {
             host.EnsureConnected();
             NewDoc().Objects.Add(Square(2000));
-            var answer = await SendPastMaximumSize("UploadMeshAsObj");
+            var answer = await PastMaximumSize(() => SendOk("UploadMeshAsObj"));
             Assert.Equal("", (string)answer["obj"]);
             Assert.Equal("", (string)answer["mtl"]);
             Assert.Contains("v 2000 2000 0", Download((string)answer["objFileName"]));
@@ -202,13 +221,30 @@ namespace Symedor.Tests
         }
 
         [Fact]
-        public async Task DownloadMeshAsObjImportsTheInlineObjAsAMesh()
+        public async Task DownloadMeshAsObjImportsTheInlineObjAsAMeshOnTheUiThread()
         {
             var doc = NewDoc();
-            await SendOk("DownloadMeshAsObj", new { obj = "v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n" });
+            // While the UI thread is busy, the import waits for it.
+            var busy = new ManualResetEventSlim();
+            host.Ui.Post(_ => busy.Wait(), null);
+            var reply = Task.Run(() => SendOk("DownloadMeshAsObj", new { obj = "v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n" }));
+            try
+            {
+                Assert.False(reply.Wait(1000));
+                Assert.Empty(doc.Objects.InOrder);
+            }
+            finally
+            {
+                busy.Set();
+            }
+            await reply;
             var mesh = (Mesh)doc.Objects.InOrder.Single().Geometry;
             Assert.Equal(3, mesh.Vertices.Count);
             Assert.Single(mesh.Faces);
+
+            // Neither an inline OBJ nor a stored name: nothing to import.
+            Assert.Equal("Bad", (await Send("DownloadMeshAsObj")).returnCode);
+            Assert.Single(doc.Objects.InOrder);
         }
 
         [Fact]
@@ -267,7 +303,20 @@ namespace Symedor.Tests
         public async Task DownloadBuildingPlacesLayoutBlocksScaledToTheDocumentUnits()
         {
             var doc = NewDoc();
-            await SendOk("DownloadBuilding", BuildingsJson);
+            // A machine where d:\ cannot be written: a folder takes that place.
+            string blocked = Path.GetFullPath(@"d:\DownloadBuilding.json");
+            File.Delete(blocked);
+            Directory.CreateDirectory(blocked);
+            try
+            {
+                Assert.Equal("Ok", Interop005.DownloadBuilding(Message("DownloadBuilding", BuildingsJson)).Item2);
+                doc = NewDoc();
+                await SendOk("DownloadBuilding", BuildingsJson);
+            }
+            finally
+            {
+                Directory.Delete(blocked);
+            }
             var layout = (InstanceObject)doc.Objects.InOrder.Single();
             var corners = layout.InstanceDefinition.GetObjects().Cast<InstanceObject>().SelectMany(unit =>
                 Brep.TryConvertBrep(unit.InstanceDefinition.GetObjects().Single().Geometry).Vertices.Select(v =>

@@ -245,6 +245,12 @@ namespace Symedor.Tests
             Assert.Equal("ReceiveMessageFromUser sent to " + newId,
                 Answer(host.Web("ReceiveMessageFromUser", "{\"user\":\"Ann\",\"message\":\"again\"}")).Message);
             WaitForLog("OnReceiveMessageFromUser: Ann: again");
+
+            // A reconnection the hub refuses leaves no connection and gives the panel its Connect button back.
+            SymedorSettings.AccessToken = "refused";
+            await Signal.ReConnecting();
+            Assert.Null(Signal.Connection);
+            host.Run(() => Assert.True(host.Field<Button>("button1").Enabled));
             Off();
         }
 

@@ -320,9 +320,9 @@ namespace Symedor.SharedSignal
 
             try
             {
-                // Write the received json to a fixed file
+                // Write the received json to a fixed file in the temporary folder
                 {
-                    using StreamWriter writer = new StreamWriter(new FileStream(@"d:\DownloadBuilding.json", FileMode.Create));
+                    using StreamWriter writer = new StreamWriter(new FileStream(Path.Combine(Path.GetTempPath(), "DownloadBuilding.json"), FileMode.Create));
                         string jsonData = JsonConvert.SerializeObject(message.Data, Formatting.None, new JsonSerializerSettings()
                         {
                             ContractResolver = new CamelCasePropertyNamesContractResolver(),
@@ -530,7 +530,7 @@ namespace Symedor.SharedSignal
                 }
             }
 
-            if (string.IsNullOrEmpty(fullPathObj))
+            if (!File.Exists(fullPathObj))
             {
                 outputLabelMessage = @"{ Error: ""meshData.Obj or meshData.ObjFileName is null or incorrect...""}";
                 return (returnMessage: outputLabelMessage, returnCode: returnCode);
@@ -538,15 +538,25 @@ namespace Symedor.SharedSignal
 
             RhinoApp.WriteLine("Importing obj file: " + fullPathObj);
 
+            var imported = false;
             // BatchMode suppresses dialogs. ScaleGeometry together with UseScaleGeometry lets
             // Rhino scale the imported geometry to the document units.
-            FileObj.Read(fullPathObj, RhinoDoc.ActiveDoc, new FileObjReadOptions(new FileReadOptions
+            _ctx.Send(state =>
             {
-                BatchMode = true,
-                ImportMode = true,
-                ScaleGeometry = true,
-                UseScaleGeometry = true
-            }));
+                imported = FileObj.Read(fullPathObj, RhinoDoc.ActiveDoc, new FileObjReadOptions(new FileReadOptions
+                {
+                    BatchMode = true,
+                    ImportMode = true,
+                    ScaleGeometry = true,
+                    UseScaleGeometry = true
+                }));
+            }, null);
+
+            if (!imported)
+            {
+                outputLabelMessage = @"{ Error: ""Cannot import the obj file...""}";
+                return (returnMessage: outputLabelMessage, returnCode: returnCode);
+            }
 
             outputLabelMessage = @"{ Message: ""Meshes are imported.""}";
             returnCode = ResultCode.Ok.ToString();
@@ -735,6 +745,12 @@ namespace Symedor.SharedSignal
                     FileUtils.WriteJson(symedorMeshes, fullPathSymedorMeshes);
 
                     var (filesNames, success, statusCode) = await APISignalHelper.Instance.UploadTemporary(new List<string> { fullPathSymedorMeshes }, CancellationToken.None);
+
+                    if (!success)
+                    {
+                        outputLabelMessage = @"{ Error: ""Cannot upload all files to S3...""}";
+                        return (returnMessage: outputLabelMessage, returnCode: returnCode);
+                    }
 
                     outputLabelMessage = (new MeshData2<SymedorMesh>
                     {

@@ -131,6 +131,8 @@ public class APISignalHelper
 
         try {
             var url = SymedorSettings.ExportHost + "api/plugins";
+            if (Helper.IsNotNull(HubPlugin))
+                await HubPlugin.DisposeAsync();
             HubPlugin = new HubConnectionBuilder()
                 .WithUrl(url, options => {
                     options.AccessTokenProvider = _apiHelper.TokenProviderAsync;
@@ -165,9 +167,9 @@ public class APISignalHelper
             await HubPlugin.InvokeAsync("Echo", "Rhino Plugin", "Hello World!");
         }
         catch (Exception e) {
-            // A null HubPlugin makes the registration step below skip, so the method returns the
-            // previous Connection, or null if there was none.
+            // A null HubPlugin makes the registration step below skip, so the method returns null.
             HubPlugin = null;
+            Connection = null;
             consoleWriter("ConnectToHub: Error during connection: " + e.Message);
             if (Helper.IsNotNull(e.InnerException))
                 consoleWriter("ConnectToHub: Inner exception: " + e.InnerException.Message);
@@ -207,14 +209,15 @@ public class APISignalHelper
                 }
 
                 CTS = new CancellationTokenSource();
+                var pingToken = CTS.Token;
                 if (Helper.IsNotNull(PingingServer)) {
                     if (PingingServer.IsCompleted) PingingServer.Dispose();
                     PingingServer = null;
                 }
-                // Pings every five minutes while the singleton's token is not cancelled. Any ping
+                // Pings every five minutes while this connection's token is not cancelled. Any ping
                 // failure schedules ReConnecting on another task, which cancels this loop first.
                 PingingServer = Task.Run(async () => {
-                    while (Helper.IsNotNull(_instance?.CTS) && !_instance.CTS.Token.IsCancellationRequested) {
+                    while (!pingToken.IsCancellationRequested) {
                         try {
                             // The delay ignores the token, so cancellation is only seen after the
                             // current five-minute wait ends.
