@@ -230,7 +230,7 @@ namespace Symedor.Tests
             var reply = Task.Run(() => SendOk("DownloadMeshAsObj", new { obj = "v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n" }));
             try
             {
-                Assert.False(reply.Wait(1000));
+                Assert.NotSame(reply, await Task.WhenAny(reply, Task.Delay(1000)));
                 Assert.Empty(doc.Objects.InOrder);
             }
             finally
