@@ -75,7 +75,7 @@ namespace Symedor.SharedRhino
             return (resultData, resultCode);
         }
 
-        public List<RhinoObject> SelectMultipleRhinoObject1()
+        public List<RhinoObject> SelectMultipleRhinoObject()
         {
             var res = new List<RhinoObject>();
             _ctx.Send(state =>
@@ -94,7 +94,7 @@ namespace Symedor.SharedRhino
             return res;
         }
 
-        public  List<RhinoObject> SelectMultipleRhinoObject2(ObjectType filter, string message)
+        public  List<RhinoObject> SelectMultipleRhinoObject(ObjectType filter, string message)
         {
             var res = new List<RhinoObject>();
             _ctx.Send(state =>
@@ -369,7 +369,7 @@ namespace Symedor.SharedRhino
         {
             var resultData = "{ Error: \"Something goes wrong...\"}";
             var returnCode = ResultCode.Bad.ToString();
-            var meshData = Symedor.Shared.Helper.FromJson<MeshData1>(message.Data);
+            var meshData = Symedor.Shared.Helper.FromJson<MeshData>(message.Data);
             if (meshData == null)
             {
                 resultData = "{ Error: \"message.Data is null or incorrect...\"}";
@@ -535,7 +535,7 @@ namespace Symedor.SharedRhino
                     resultData = "{ Error: \"Error during exporting meshes as obj to file...\"}";
                     return (resultData, returnCode);
                 }
-                var obgRes = new MeshData1();
+                var obgRes = new MeshData();
                 var fullPathMtl = string.Empty;
                 var textures = new List<string>();
                 foreach (var file in Directory.GetFiles(temporaryDir))
@@ -586,7 +586,7 @@ namespace Symedor.SharedRhino
                 returnCode = ResultCode.Ok.ToString();
                 if (resultData.Count() > ConnectionData.MaximumReceiveMessageSize)
                 {
-                    var newMeshData = new MeshData1
+                    var newMeshData = new MeshData
                     {
                         TexturesFiles = obgRes.TexturesFiles
                     };
@@ -647,7 +647,7 @@ namespace Symedor.SharedRhino
                         return (resultData, returnCode);
                     }
 
-                    resultData = Symedor.Shared.Helper.AsJson(new MeshData2<SymedorMesh>
+                    resultData = Symedor.Shared.Helper.AsJson(new MeshData<SymedorMesh>
                     {
                         meshesFileName = rc.FirstOrDefault()
                     });
@@ -668,7 +668,7 @@ namespace Symedor.SharedRhino
             var scaleFactor =
                 RhinoMath.UnitScale(rhinoUnitSystem, UnitSystem.Meters);
             
-            var RhinoObject = SelectMultipleRhinoObject2(ObjectType.Curve | ObjectType.Surface | ObjectType.Brep, 
+            var RhinoObject = SelectMultipleRhinoObject(ObjectType.Curve | ObjectType.Surface | ObjectType.Brep, 
                 "Select curve, or polygon")
                 .Where(o => o != null).FirstOrDefault();
             var listOfPoints = new List<Point2D>();
@@ -716,7 +716,7 @@ namespace Symedor.SharedRhino
         {
             var resultData = "[]";
             var returnCode = ResultCode.Bad.ToString();
-            var selection = SelectMultipleRhinoObject1();
+            var selection = SelectMultipleRhinoObject();
             if (selection.Count >= 0)
             {
                 resultData = Symedor.Shared.Helper.AsJson(selection.Where(o => o != null)

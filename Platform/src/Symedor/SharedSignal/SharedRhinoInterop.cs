@@ -100,7 +100,7 @@ namespace Symedor.SharedSignal
         /// least one object with no upper limit. If the pick is cancelled, the list comes back
         /// empty.
         /// </summary>
-        public List<RhinoObject> SelectMultipleRhinoObject1()
+        public List<RhinoObject> SelectMultipleRhinoObject()
         {
             var res = new List<RhinoObject>();
 
@@ -126,7 +126,7 @@ namespace Symedor.SharedSignal
         /// GeometryFilter below does. The reply stays empty unless the user picks at least one
         /// object.
         /// </summary>
-        public List<RhinoObject> SelectMultipleRhinoObject2(ObjectType filter, string message)
+        public List<RhinoObject> SelectMultipleRhinoObject(ObjectType filter, string message)
         {
             var res = new List<RhinoObject>();
 
@@ -433,7 +433,7 @@ namespace Symedor.SharedSignal
             string outputLabelMessage = @"{ Error: ""Something goes wrong...""}";
             string returnCode = ResultCode.Bad.ToString();
 
-            var meshData = Symedor.Shared.Helper.FromJson<MeshData1>(message.Data);
+            var meshData = Symedor.Shared.Helper.FromJson<MeshData>(message.Data);
 
             if (meshData == null)
             {
@@ -633,7 +633,7 @@ namespace Symedor.SharedSignal
                     return (returnMessage: outputLabelMessage, returnCode: returnCode);
                 }
 
-                var meshData1 = new MeshData1();
+                var meshData = new MeshData();
 
                 string fullPathMtl = string.Empty;
                 List<string> texturesList = new List<string>();
@@ -648,12 +648,12 @@ namespace Symedor.SharedSignal
                     if (".obj".Equals(fileExtension))
                     {
                         using var fileContentReader = new StreamReader(fileData, Encoding.UTF8);
-                        meshData1.Obj = fileContentReader.ReadToEnd();
+                        meshData.Obj = fileContentReader.ReadToEnd();
                     }
                     else if (".mtl".Equals(fileExtension))
                     {
                         using var fileContentReader = new StreamReader(fileData, Encoding.UTF8);
-                        meshData1.Mtl = fileContentReader.ReadToEnd();
+                        meshData.Mtl = fileContentReader.ReadToEnd();
                         fullPathMtl = fileData;
                     }
                     else
@@ -676,14 +676,14 @@ namespace Symedor.SharedSignal
                     // UploadTemporary returning names in input order.
                     for (int ii = 0; ii < filesNames.Count; ii++)
                     {
-                        meshData1.TexturesFiles.Add(new FileData {
+                        meshData.TexturesFiles.Add(new FileData {
                             DataFileName = filesNames[ii],
                             TextureFileName = Path.GetFileName(texturesList[ii])
                         });
                     }
                 }
 
-                outputLabelMessage = meshData1.AsJson();
+                outputLabelMessage = meshData.AsJson();
                 returnCode = ResultCode.Ok.ToString();
 
                 // Large content
@@ -691,9 +691,9 @@ namespace Symedor.SharedSignal
                 {
                     // The inline OBJ and MTL text is replaced by uploaded file names. The texture
                     // references are already uploads and are kept as they are.
-                    var meshDataWithFileNames = new MeshData1
+                    var meshDataWithFileNames = new MeshData
                     {
-                        TexturesFiles = meshData1.TexturesFiles
+                        TexturesFiles = meshData.TexturesFiles
                     };
 
                     List<string> fili = new List<string> { fullPathObj };
@@ -752,7 +752,7 @@ namespace Symedor.SharedSignal
                         return (returnMessage: outputLabelMessage, returnCode: returnCode);
                     }
 
-                    outputLabelMessage = (new MeshData2<SymedorMesh>
+                    outputLabelMessage = (new MeshData<SymedorMesh>
                     {
                         meshesFileName = filesNames.FirstOrDefault()
                     }).AsJson();
@@ -777,7 +777,7 @@ namespace Symedor.SharedSignal
             double scaleFactor = RhinoMath.UnitScale(us, UnitSystem.Meters);
 
             var obj = this
-                .SelectMultipleRhinoObject2(ObjectType.Curve | ObjectType.Surface | ObjectType.Brep, "Select curve, or polygon")
+                .SelectMultipleRhinoObject(ObjectType.Curve | ObjectType.Surface | ObjectType.Brep, "Select curve, or polygon")
                 .Where(o => o is not null)
                 .FirstOrDefault();
 
@@ -850,7 +850,7 @@ namespace Symedor.SharedSignal
             string outputLabelMessage = "[]";
             string returnCode = ResultCode.Bad.ToString();
 
-            List<RhinoObject> rObjLList = SelectMultipleRhinoObject1();
+            List<RhinoObject> rObjLList = SelectMultipleRhinoObject();
             if (rObjLList.Count >= 0)
             {
                 outputLabelMessage = rObjLList

@@ -124,7 +124,7 @@ public sealed class ExportUnitsData : ExportBaseData
     public List<string> Units { get; set; } = new();
 }
 
-public sealed class MeshData1
+public sealed class MeshData
 {
     public string Obj { get; set; } = string.Empty;
     public string ObjFileName { get; set; } = string.Empty;
@@ -139,7 +139,7 @@ public sealed class FileData
     public string DataFileName { get; set; } = string.Empty;
 }
 
-public sealed class MeshData2<T> where T : class
+public sealed class MeshData<T> where T : class
 {
     public List<T> meshes { get; set; } = new();
     public string meshesFileName { get; set; } = string.Empty;
