@@ -78,13 +78,13 @@ namespace Symedor.GrasshopperPlugin
                             {
                                 X = (float) begPoint.X,
                                 Y = (float) begPoint.Y,
-                                Z = (float)floorElevation + opening.Offset
+                                Z = floorElevation + opening.Offset
                             },
                             new Position()
                             {
                                 X = (float) endPoint.X,
                                 Y = (float) endPoint.Y,
-                                Z = (float)floorElevation + opening.Offset 
+                                Z = floorElevation + opening.Offset 
                             }
                         },
                         bcs,
@@ -123,17 +123,17 @@ namespace Symedor.GrasshopperPlugin
                             {
                                 X = g[0][0],
                                 Y = g[0][1],
-                                Z = (float)floorElevation
+                                Z = floorElevation
                             },
                             new Position()
                             {
                                 X = g[1][0],
                                 Y = g[1][1],
-                                Z = (float)floorElevation
+                                Z = floorElevation
                             }
                         };
                 }
-            ).ToList().Select(
+            ).Select(
                 (List<Position> lp) =>
                 {
                     return TransformListOfPoints(lp, bcs, scaleFactor, rounding);
@@ -259,7 +259,7 @@ namespace Symedor.GrasshopperPlugin
             // moved into the target coordinate system. Rounding therefore applies to scaled local
             // values, not to final coordinates; e.g. scale 2, rounding 2: x = 1.2345 gives 2.47
             // before the transform adds its offset.
-            var cc2 = points.Select(
+            return points.Select(
                   p =>
                 {
                     return new Point3D(
@@ -283,7 +283,6 @@ namespace Symedor.GrasshopperPlugin
                       };
                   }
                 ).ToList();
-            return cc2;
 
         }
 

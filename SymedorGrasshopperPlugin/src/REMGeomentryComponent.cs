@@ -72,11 +72,11 @@ namespace Symedor.GrasshopperPlugin
             var UnitOpeningTypeTree = new DataTree<string>();
             var UnitOpeningNameTree = new DataTree<string>();
             var UnitOpeningHeightTree = new DataTree<double>();
-            var _SlabIdTree = new DataTree<int>();
-            var _WallIdTree = new DataTree<int>();
-            var _UnitWallIdTree = new DataTree<int>();
+            var SlabIdTree = new DataTree<int>();
+            var WallIdTree = new DataTree<int>();
+            var UnitWallIdTree = new DataTree<int>();
             var RoofTree = new DataTree<Polyline>();
-            var _RoofIdTree = new DataTree<int>();
+            var RoofIdTree = new DataTree<int>();
             try
             {
                 // Any exception from here on, including a duplicate Uuid in the units list or a
@@ -126,7 +126,7 @@ namespace Symedor.GrasshopperPlugin
                                 // Levels are matched by elevation within 0.001 rather than by
                                 // exact equality. A floor with no matching level produces only an
                                 // error and no outputs at all for that path.
-                                var level = building.Levels.FirstOrDefault(o => Utils.Equals(o.Elevation, (double)floorElevation, 0.001));
+                                var level = building.Levels.FirstOrDefault(o => Utils.Equals(o.Elevation, floorElevation, 0.001));
 
                                 if (level == null)
                                 {
@@ -138,45 +138,45 @@ namespace Symedor.GrasshopperPlugin
                                 // outputs add one more index, and unit openings add two.
                                 HeightTree.Add(scaler * floor.Height, new GH_Path(0, i, j, k));
 
-                                var _slabs = slabs.Where(o => o.Location.Level == level.Id && o.IsRoof == floor.IsRoof).ToList();
+                                var floorSlabs = slabs.Where(o => o.Location.Level == level.Id && o.IsRoof == floor.IsRoof).ToList();
                                 // Each slab can have several contours. The contours share path
                                 // {0,i,j,k,l}, and the slab's single id goes on the same path.
-                                var slabs_ = ConvertersRem.GetSlabs(cs, _slabs, scaler).Select(o => (o.contours.Select(oo => LinesToPoly(oo)).ToList(), o.id)).ToList();
+                                var slabContours = ConvertersRem.GetSlabs(cs, floorSlabs, scaler).Select(o => (o.contours.Select(oo => LinesToPoly(oo)).ToList(), o.id)).ToList();
 
                                 if (floor.IsRoof)
                                 {
-                                    for (var l = 0; l < slabs_.Count; l++)
+                                    for (var l = 0; l < slabContours.Count; l++)
                                     {
-                                        RoofTree.AddRange(slabs_[l].Item1, new GH_Path(0, i, j, k, l));
-                                        _RoofIdTree.Add(slabs_[l].id, new GH_Path(0, i, j, k, l));
+                                        RoofTree.AddRange(slabContours[l].Item1, new GH_Path(0, i, j, k, l));
+                                        RoofIdTree.Add(slabContours[l].id, new GH_Path(0, i, j, k, l));
                                     }
                                 }
                                 else
                                 {
-                                    for (var l = 0; l < slabs_.Count; l++)
+                                    for (var l = 0; l < slabContours.Count; l++)
                                     {
-                                        SlabTree.AddRange(slabs_[l].Item1, new GH_Path(0, i, j, k, l));
-                                        _SlabIdTree.Add(slabs_[l].id, new GH_Path(0, i, j, k, l));
+                                        SlabTree.AddRange(slabContours[l].Item1, new GH_Path(0, i, j, k, l));
+                                        SlabIdTree.Add(slabContours[l].id, new GH_Path(0, i, j, k, l));
                                     }
                                 }
 
-                                var _walls = walls.Where(o => o.Location.Level == level.Id && o.IsRoof == floor.IsRoof).ToList();
-                                var walls_ = ConvertersRem.GetWalls(cs, floorElevation, _walls.Select(o => o.Geom).ToList(), scaler);
+                                var floorWalls = walls.Where(o => o.Location.Level == level.Id && o.IsRoof == floor.IsRoof).ToList();
+                                var wallLines = ConvertersRem.GetWalls(cs, floorElevation, floorWalls.Select(o => o.Geom).ToList(), scaler);
 
-                                WallTree.AddRange(walls_, new GH_Path(0, i, j, k));
+                                WallTree.AddRange(wallLines, new GH_Path(0, i, j, k));
                                 // Wall ids and types are added in the same order as the wall
                                 // lines, which keeps them aligned index by index under one path.
-                                _WallIdTree.AddRange(_walls.Select(o => o.Id).ToList(), new GH_Path(0, i, j, k));
-                                WallTypeTree.AddRange(_walls.Select(o => o.Type).ToList(), new GH_Path(0, i, j, k));
+                                WallIdTree.AddRange(floorWalls.Select(o => o.Id).ToList(), new GH_Path(0, i, j, k));
+                                WallTypeTree.AddRange(floorWalls.Select(o => o.Type).ToList(), new GH_Path(0, i, j, k));
 
-                                var walls___ = ConvertersRem.GetWallOpenings(cs, floorElevation, _walls.Select(o => (UnitWallDef2Revit)o).ToList(), scaler);
+                                var wallOpenings = ConvertersRem.GetWallOpenings(cs, floorElevation, floorWalls.Select(o => (UnitWallDef2Revit)o).ToList(), scaler);
 
-                                for (var l = 0; l < walls___.cs.Count; l++)
+                                for (var l = 0; l < wallOpenings.cs.Count; l++)
                                 {
-                                    OpeningTree.AddRange(walls___.cs[l], new GH_Path(0, i, j, k, l));
-                                    OpeningTypeTree.AddRange(walls___.types[l], new GH_Path(0, i, j, k, l));
-                                    OpeningNameTree.AddRange(walls___.names[l], new GH_Path(0, i, j, k, l));
-                                    OpeningHeightTree.AddRange(walls___.z[l], new GH_Path(0, i, j, k, l));
+                                    OpeningTree.AddRange(wallOpenings.cs[l], new GH_Path(0, i, j, k, l));
+                                    OpeningTypeTree.AddRange(wallOpenings.types[l], new GH_Path(0, i, j, k, l));
+                                    OpeningNameTree.AddRange(wallOpenings.names[l], new GH_Path(0, i, j, k, l));
+                                    OpeningHeightTree.AddRange(wallOpenings.z[l], new GH_Path(0, i, j, k, l));
                                 }
 
                                 // A floor unit whose Uuid is not among the massing units throws
@@ -184,7 +184,7 @@ namespace Symedor.GrasshopperPlugin
                                 // that floor.
                                 var floorUnitItems = floor.Units
                                     .Select(o => (unit: o, item: units[o.Uuid]))
-                                    .ToList(); ;
+                                    .ToList();
 
                                 var unitPolys = new List<Polyline>();
 
@@ -197,16 +197,16 @@ namespace Symedor.GrasshopperPlugin
                                     pos.Origin.Z = floorElevation;
 
                                     pos.Origin = ConvertersRem.ScalePostion(pos.Origin, scaler);
-                                    var _cs = pos.GetCS();
+                                    var unitLocalCs = pos.GetCS();
                                     // The unit's local system is composed with the building
                                     // system. The unit walls and openings below therefore pass 0
                                     // as their elevation, because the height already comes from
                                     // this transform.
-                                    var cs_ = cs.Transform(_cs);
+                                    var unitCs = cs.Transform(unitLocalCs);
 
-                                    unitPolys.Add(LinesToPoly(ConvertersRem.GetContour(cs_, floorUnitItem.item.Polygon, scaler)));
+                                    unitPolys.Add(LinesToPoly(ConvertersRem.GetContour(unitCs, floorUnitItem.item.Polygon, scaler)));
 
-                                    var unitWalls_ = new List<Line>();
+                                    var unitWallLines = new List<Line>();
                                     var unitWallIds = new List<int>();
 
                                     if (floorUnitItem.item.HasBody())
@@ -219,10 +219,10 @@ namespace Symedor.GrasshopperPlugin
 
                                         // The order of unitWalls here matches unitWallIds on the
                                         // next line, so each line keeps its id at the same index.
-                                        unitWalls_ = ConvertersRem.GetWalls(cs_, 0, unitWalls.Select(o => o.Geom).ToList(), scaler);
+                                        unitWallLines = ConvertersRem.GetWalls(unitCs, 0, unitWalls.Select(o => o.Geom).ToList(), scaler);
                                         unitWallIds = unitWalls.Select(o => o.Id).ToList();
 
-                                        var unitWallOpenings = ConvertersRem.GetWallOpenings(cs_, 0, unitWalls, scaler);
+                                        var unitWallOpenings = ConvertersRem.GetWallOpenings(unitCs, 0, unitWalls, scaler);
 
                                         for (var m = 0; m < unitWallOpenings.cs.Count; m++)
                                         {
@@ -236,8 +236,8 @@ namespace Symedor.GrasshopperPlugin
                                     // Each unit gets its own branch even when it has no body, so
                                     // unit branch indices stay aligned with the contour order at
                                     // path {0,i,j,k}.
-                                    UnitWallTree.AddRange(unitWalls_, new GH_Path(0, i, j, k, l));
-                                    _UnitWallIdTree.AddRange(unitWallIds, new GH_Path(0, i, j, k, l));
+                                    UnitWallTree.AddRange(unitWallLines, new GH_Path(0, i, j, k, l));
+                                    UnitWallIdTree.AddRange(unitWallIds, new GH_Path(0, i, j, k, l));
                                 }
 
                                 UnitContourTree.AddRange(unitPolys, new GH_Path(0, i, j, k));
@@ -281,11 +281,11 @@ namespace Symedor.GrasshopperPlugin
                 DA.SetDataTree(13, UnitOpeningTypeTree);
                 DA.SetDataTree(14, UnitOpeningNameTree);
                 DA.SetDataTree(15, UnitOpeningHeightTree);
-                DA.SetDataTree(16, _SlabIdTree);
-                DA.SetDataTree(17, _WallIdTree);
-                DA.SetDataTree(18, _UnitWallIdTree);
+                DA.SetDataTree(16, SlabIdTree);
+                DA.SetDataTree(17, WallIdTree);
+                DA.SetDataTree(18, UnitWallIdTree);
                 DA.SetDataTree(19, RoofTree);
-                DA.SetDataTree(20, _RoofIdTree);
+                DA.SetDataTree(20, RoofIdTree);
             }
         }
 
