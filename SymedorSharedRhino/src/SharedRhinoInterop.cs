@@ -205,7 +205,7 @@ namespace Symedor.SharedRhino
                                 if (!SpatialUtils.Utils.Equals(
                                     scaleFactor, 1.0, 0.001))
                                 {
-                                    _ = mesh.Transform(Rhino.Geometry.Transform.Scale(new Point3d(0.0, 0.0, 0.0),
+                                    mesh.Transform(Rhino.Geometry.Transform.Scale(new Point3d(0.0, 0.0, 0.0),
                                          scaleFactor));
                                 }
                             }
@@ -535,7 +535,7 @@ namespace Symedor.SharedRhino
                     resultData = "{ Error: \"Error during exporting meshes as obj to file...\"}";
                     return (resultData, returnCode);
                 }
-                var obgRes = new MeshData();
+                var meshData = new MeshData();
                 var fullPathMtl = string.Empty;
                 var textures = new List<string>();
                 foreach (var file in Directory.GetFiles(temporaryDir))
@@ -545,14 +545,14 @@ namespace Symedor.SharedRhino
                     {
                         using (var reader = new StreamReader(file, System.Text.Encoding.UTF8))
                         {
-                            obgRes.Obj = reader.ReadToEnd();
+                            meshData.Obj = reader.ReadToEnd();
                         }
                     }
                     else if (".mtl".Equals(ext))
                     {
                         using (var reader = new StreamReader(file, System.Text.Encoding.UTF8))
                         {
-                            obgRes.Mtl = reader.ReadToEnd();
+                            meshData.Mtl = reader.ReadToEnd();
                         }
 
                         fullPathMtl = file;
@@ -574,7 +574,7 @@ namespace Symedor.SharedRhino
 
                     for (int i = 0; i < rc.Count; i++)
                     {
-                        obgRes.TexturesFiles.Add(new FileData
+                        meshData.TexturesFiles.Add(new FileData
                         {
                             DataFileName = rc[i],
                             TextureFileName = Path.GetFileName(textures[i])
@@ -582,13 +582,13 @@ namespace Symedor.SharedRhino
                     }
                 }
 
-                resultData = Symedor.Shared.Helper.AsJson(obgRes);
+                resultData = Symedor.Shared.Helper.AsJson(meshData);
                 returnCode = ResultCode.Ok.ToString();
                 if (resultData.Count() > ConnectionData.MaximumReceiveMessageSize)
                 {
                     var newMeshData = new MeshData
                     {
-                        TexturesFiles = obgRes.TexturesFiles
+                        TexturesFiles = meshData.TexturesFiles
                     };
 
                     var listOfFiles = new List<string>();
@@ -668,15 +668,15 @@ namespace Symedor.SharedRhino
             var scaleFactor =
                 RhinoMath.UnitScale(rhinoUnitSystem, UnitSystem.Meters);
             
-            var RhinoObject = SelectMultipleRhinoObject(ObjectType.Curve | ObjectType.Surface | ObjectType.Brep, 
+            var rhinoObject = SelectMultipleRhinoObject(ObjectType.Curve | ObjectType.Surface | ObjectType.Brep, 
                 "Select curve, or polygon")
                 .Where(o => o != null).FirstOrDefault();
             var listOfPoints = new List<Point2D>();
-            if (RhinoObject != null )
+            if (rhinoObject != null )
             {
-                if (RhinoObject.ObjectType == ObjectType.Curve)
+                if (rhinoObject.ObjectType == ObjectType.Curve)
                 {
-                    listOfPoints = new ObjRef(RhinoObject).Curve().ToPolyline(0.0, 0.0, 0.0, 0.0).ToPolyline().Select(
+                    listOfPoints = new ObjRef(rhinoObject).Curve().ToPolyline(0.0, 0.0, 0.0, 0.0).ToPolyline().Select(
                             o => new Point2D(scaleFactor * o.X, scaleFactor * o.Y))
                         .ToList();
                     if (listOfPoints.First().Equals(listOfPoints.Last(), 0.001))
@@ -684,10 +684,10 @@ namespace Symedor.SharedRhino
                         listOfPoints.Remove(listOfPoints.Last());
                     }
                 }
-                else if (RhinoObject.ObjectType == ObjectType.Surface
-                         || RhinoObject.ObjectType == ObjectType.Brep)
+                else if (rhinoObject.ObjectType == ObjectType.Surface
+                         || rhinoObject.ObjectType == ObjectType.Brep)
                 {
-                    listOfPoints = new ObjRef(RhinoObject).Brep().Edges.Select(o => o.EdgeCurve).Select(o =>
+                    listOfPoints = new ObjRef(rhinoObject).Brep().Edges.Select(o => o.EdgeCurve).Select(o =>
                     {
                         var l = o.ToPolyline(0.0, 0.0, 0.0, 0.0).ToPolyline().Select(
                                 oo => new Point2D(scaleFactor * oo.X, scaleFactor * oo.Y))
@@ -703,7 +703,7 @@ namespace Symedor.SharedRhino
 
                 resultData = Symedor.Shared.Helper.AsJson(new
                 {
-                    objId = RhinoObject?.Id,
+                    objId = rhinoObject?.Id,
                     footPrint = listOfPoints
                 });
                 returnCode = ResultCode.Ok.ToString();

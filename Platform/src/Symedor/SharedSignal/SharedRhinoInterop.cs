@@ -223,9 +223,9 @@ namespace Symedor.SharedSignal
                         {
                             RhinoApp.WriteLine($"ObjId: [{rhinoObject.Id}], ObjType: [{rhinoObject.ObjectType}]");
 
-                            var rhinoMeshes2 = rhinoObject.GetMeshes(mt);
+                            var objectMeshes = rhinoObject.GetMeshes(mt);
 
-                            if (rhinoMeshes2 is null || !rhinoMeshes2.Any())
+                            if (objectMeshes is null || !objectMeshes.Any())
                             {
                                 RhinoApp.WriteLine("No meshes! Trying to mesh...");
 
@@ -235,22 +235,22 @@ namespace Symedor.SharedSignal
                                 rhinoObject.CreateMeshes(mt, mp, false);
 
                                 // Read a second time.
-                                rhinoMeshes2 = rhinoObject.GetMeshes(mt);
+                                objectMeshes = rhinoObject.GetMeshes(mt);
                             }
 
                             // An object that still yields no mesh after meshing is logged and left
                             // out; it does not stop the others.
-                            if (rhinoMeshes2 is null || !rhinoMeshes2.Any())
+                            if (objectMeshes is null || !objectMeshes.Any())
                             {
                                 RhinoApp.WriteLine("No meshes returned!");
                                 continue;
                             }
 
-                            RhinoApp.WriteLine($"Meshes Length: [{rhinoMeshes2.Count()}]");
+                            RhinoApp.WriteLine($"Meshes Length: [{objectMeshes.Count()}]");
 
                             if (scale)
                             {
-                                foreach (var geometryBase in rhinoMeshes2)
+                                foreach (var geometryBase in objectMeshes)
                                 {
                                     // The transform is skipped when the factor is within 1e-3 of
                                     // 1, which is the case for a meter model.
@@ -259,7 +259,7 @@ namespace Symedor.SharedSignal
                                 }
                             }
 
-                            rhinoMeshes.AddRange(rhinoMeshes2);
+                            rhinoMeshes.AddRange(objectMeshes);
                         }
                     }
                 }
@@ -602,7 +602,7 @@ namespace Symedor.SharedSignal
                 // The random base name keeps each export in its own file name inside the temporary
                 // folder.
                 var tempFileName = Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + ".obj";
-                string fullPathObj = Path.Combine(tmpFolder, tempFileName); ;
+                string fullPathObj = Path.Combine(tmpFolder, tempFileName);
 
                 var fileObjWriteOptions = new FileObjWriteOptions(new FileWriteOptions
                 {
@@ -696,13 +696,13 @@ namespace Symedor.SharedSignal
                         TexturesFiles = meshData.TexturesFiles
                     };
 
-                    List<string> fili = new List<string> { fullPathObj };
+                    List<string> objMtlFiles = new List<string> { fullPathObj };
 
                     bool isMtl = !string.IsNullOrEmpty(fullPathMtl);
                     if (isMtl)
-                        fili.Add(fullPathMtl);
+                        objMtlFiles.Add(fullPathMtl);
 
-                    var (filesNames, success, statusCode) = await APISignalHelper.Instance.UploadTemporary(fili, CancellationToken.None);
+                    var (filesNames, success, statusCode) = await APISignalHelper.Instance.UploadTemporary(objMtlFiles, CancellationToken.None);
 
                     if (!success)
                     {
@@ -711,8 +711,8 @@ namespace Symedor.SharedSignal
                     }
                     else
                     {
-                        // Index 0 is the OBJ and index 1 the MTL, because fili was built in that
-                        // order.
+                        // Index 0 is the OBJ and index 1 the MTL, because objMtlFiles was built in
+                        // that order.
                         meshDataWithFileNames.ObjFileName = filesNames[0];
 
                         if (isMtl)
@@ -850,10 +850,10 @@ namespace Symedor.SharedSignal
             string outputLabelMessage = "[]";
             string returnCode = ResultCode.Bad.ToString();
 
-            List<RhinoObject> rObjLList = SelectMultipleRhinoObject();
-            if (rObjLList.Count >= 0)
+            List<RhinoObject> rObjList = SelectMultipleRhinoObject();
+            if (rObjList.Count >= 0)
             {
-                outputLabelMessage = rObjLList
+                outputLabelMessage = rObjList
                     .Where(o => o is not null)
                     .Select(o => new { o.Id, o.ObjectType })
                     .ToArray()
