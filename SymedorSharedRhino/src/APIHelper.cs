@@ -202,10 +202,10 @@ namespace Symedor.SharedRhino
             // Expiry is set at 90% of the lifetime the server grants, counted from the moment
             // before the request was sent, so the token is renewed early. Example: Expires_In 3600
             // gives an expiry 3240 seconds after startPoint.
-            SymedorSettings.AccessTokenExpiration = (startPoint + (long)((double)login.Expires_In * 0.9)).FromUnixEpoch();
+            SymedorSettings.AccessTokenExpiration = (startPoint + (long)(login.Expires_In * 0.9)).FromUnixEpoch();
 
             SymedorSettings.RefreshToken = login.Refresh_Token;
-            SymedorSettings.RefreshTokenExpiration = (startPoint + (long)((double)login.Refresh_Expires_In * 0.9)).FromUnixEpoch();
+            SymedorSettings.RefreshTokenExpiration = (startPoint + (long)(login.Refresh_Expires_In * 0.9)).FromUnixEpoch();
         }
 
 
@@ -333,12 +333,12 @@ namespace Symedor.SharedRhino
                 var response = await client.ExecuteGetAsync(request).ConfigureAwait(false);
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
-                    var rateLimitObject = Helper.JsonDeserialization<JToken>(response.Content);
+                    var errorObject = Helper.JsonDeserialization<JToken>(response.Content);
                     // The order is: a status name when the body is not JSON, then the "errors"
                     // field, then the "error" field, and finally the status name again.
-                    var returnText = Helper.IsNullOrEmpty(rateLimitObject) ? response.StatusCode.ToString() : // no error
-                                     !Helper.IsNullOrEmpty(rateLimitObject["errors"]) ? $"{rateLimitObject["errors"]}" :
-                                     Helper.IsNullOrEmpty(rateLimitObject["error"]) ? response.StatusCode.ToString() : $"{rateLimitObject["error"]}";
+                    var returnText = Helper.IsNullOrEmpty(errorObject) ? response.StatusCode.ToString() : // no error
+                                     !Helper.IsNullOrEmpty(errorObject["errors"]) ? $"{errorObject["errors"]}" :
+                                     Helper.IsNullOrEmpty(errorObject["error"]) ? response.StatusCode.ToString() : $"{errorObject["error"]}";
 
                     return (string.Empty, returnText);
                 }

@@ -47,7 +47,7 @@ public class APISignalHelper
                         _instance = new APISignalHelper();
                     }
                 }
-            };
+            }
             return _instance;
         }
     }
@@ -236,7 +236,7 @@ public class APISignalHelper
                                 });
                             }
                             catch (Exception ex1) {
-                                consoleWriter($"Cannot schedule reconnection: " + ex1.Message);
+                                consoleWriter("Cannot schedule reconnection: " + ex1.Message);
                                 disconnect.Invoke();
                             }
                         }
@@ -345,15 +345,15 @@ public class APISignalHelper
         // A null payload is still acknowledged to the hub with Ok, and the company stays
         // unchanged.
         if (message is null) {
-            string mes1 = $"OnConnectWebMessage: Get null message!";
+            string logMessage = "OnConnectWebMessage: Get null message!";
             var response = await HubPlugin.InvokeAsync<ResponseMessage>("ConnectWeb", new ResponseMessage {
                 Code = ResultCode.Ok.ToString(),
             });
             if (response is null || response.Code.IsThisType(ResultCode.Bad)) {
-                mes1 += $"\nOnConnectWebMessage: Error during informing Hub: {response?.Code} {response?.Message}";
+                logMessage += $"\nOnConnectWebMessage: Error during informing Hub: {response?.Code} {response?.Message}";
             }
 
-            consoleWriter(mes1);
+            consoleWriter(logMessage);
             return false;
         }
 
