@@ -69,7 +69,7 @@ namespace Symedor.RhinoPlugin
             Panels.RegisterPanel(this, panelType, "Symedor", panelicon, PanelType.System);
 
             //load log paths
-            SymedorLogFile = Path.Combine(GetLogPath(), $"SymedorRhinoLog.txt");
+            SymedorLogFile = Path.Combine(GetLogPath(), "SymedorRhinoLog.txt");
 
             WriteToRhino($"Symedor log file: {SymedorLogFile}");
 
@@ -150,8 +150,8 @@ namespace Symedor.RhinoPlugin
             WriteConsoleInfo("Loaded assemblies:");
             foreach (Assembly assembly in assemblies)
             {
-                if (isShowLoadedDlls) WriteToRhino($"{assembly.FullName}");
-                WriteConsoleInfo($"{assembly.FullName}");
+                if (isShowLoadedDlls) WriteToRhino(assembly.FullName);
+                WriteConsoleInfo(assembly.FullName);
             }
         }
 

@@ -82,11 +82,9 @@ namespace Symedor.RhinoPlugin.UserControls
                 if (!loginSuccess) return;
             }
 
-            ConnectionData connection = null;
-
             // The hub callbacks look up the panel through the plug-in each time, so they write
             // into whichever panel is current.
-            connection = await APISignalHelper.Instance.ConnectToHub(
+            ConnectionData connection = await APISignalHelper.Instance.ConnectToHub(
                 (message) => UpdateTextBox(SymedorPlugin.Instance.PanelUserControl, message),
                 (conData) => UpdateTextBox(SymedorPlugin.Instance.PanelUserControl, "Changing Company to:" + conData.CompanyName),
                 () => Disconnect(),
