@@ -137,8 +137,7 @@ namespace Symedor.Shared
             {
                 return points;
             }
-            var S = new List<Point>(points);
-            S = S.OrderBy(p => p.X).ToList();
+            var S = points.OrderBy(p => p.X).ToList();
             Point P1 = S.First(), P2 = S.Last();
             List<Point> LH = new List<Point>();
             List<Point> UH = new List<Point>();

@@ -387,7 +387,7 @@ namespace Symedor.SharedRhino
 
             var polylinePoints = floorPrint.ToPolyline(0, 0, 0, 0).ToPolyline();
             var initialLevel = scFactor * polylinePoints.Min(o => o.Z);
-            var b = new Building()
+            return new Building()
             {
                 Blocks = new List<Block>()
                 {
@@ -431,8 +431,6 @@ namespace Symedor.SharedRhino
                 Rotation = new Rotation3DDB(),
                 UserData = new Dictionary<string, object>()
             };
-
-            return b;
         }
 
         /// <summary>
@@ -638,8 +636,7 @@ namespace Symedor.SharedRhino
             var panelCurve = contour.ToPolylineCurve();
 
             // Ajust the direction of the surface
-            Plane plane = new Plane();
-            panelCurve.TryGetPlane(out plane);
+            panelCurve.TryGetPlane(out Plane plane);
             // The normal is flipped toward +Z so the extrusion goes upward. A failed TryGetPlane
             // leaves an unset plane.
             if (Math.Abs(Vector3d.VectorAngle(plane.Normal, Vector3d.ZAxis)) > 0.01)
@@ -755,10 +752,7 @@ namespace Symedor.SharedRhino
             if (tr.IsAffine)
             {
                 tr.DecomposeAffine(out Vector3d p, out Transform r, out Transform s, out Vector3d t);
-                var theta = 0.0;
-                var psi = 0.0;
-                var phi = 0.0;
-                r.GetEulerZYZ(out theta, out psi, out phi);
+                r.GetEulerZYZ(out var theta, out var psi, out var phi);
                 return (new Point3DDB()
                 {
                     X = block.InsertionPoint.X * scFactor,

@@ -299,15 +299,13 @@ namespace Symedor.SharedRhino
         /// </summary>
         private static Extrusion GenerateExtrusion(Vector3d vec, PolylineCurve curve, Plane plane)
         {
-            Extrusion extrusion;
             var direction = plane.ZAxis.IsParallelTo(vec);
             var height = vec.Length;
             if (direction == -1)
             {
                 height = -height;
             }
-            extrusion = Extrusion.Create(curve, height, true);
-            return extrusion;
+            return Extrusion.Create(curve, height, true);
         }
 
 
@@ -566,9 +564,8 @@ namespace Symedor.SharedRhino
             var souroundingLines = new List<Line>();
             foreach (var line2D in lines)
             {
-                var line = line2D;
-                var start = new Point3d(line.StartPoint.X, line.StartPoint.Y, minZ);
-                var end = new Point3d(line.EndPoint.X, line.EndPoint.Y, minZ);
+                var start = new Point3d(line2D.StartPoint.X, line2D.StartPoint.Y, minZ);
+                var end = new Point3d(line2D.EndPoint.X, line2D.EndPoint.Y, minZ);
                 souroundingLines.Add(new Line(start, end));
             }
 
@@ -632,9 +629,9 @@ namespace Symedor.SharedRhino
             return new SymedorMesh()
             {
                 Vertices = mesh.Vertices.Select(o => new Points3D(
-                    (double)o.X,
-                    (double)o.Y,
-                    (double)o.Z)).ToList(),
+                    o.X,
+                    o.Y,
+                    o.Z)).ToList(),
                 Faces = mesh.Faces.Select(o =>
                 {
                     if (o.IsTriangle)
