@@ -811,7 +811,7 @@ namespace Symedor.SharedRhino
         {
             if (rotation == default) return Transform.Identity;
             // Only the Z rotation is applied, about the origin; X and Y rotations are ignored.
-            return Transform.Rotation(rotation.Z, new Vector3d(0, 0, 1), default(Point3d));
+            return Transform.Rotation(rotation.Z, Vector3d.ZAxis, default(Point3d));
         }
 
         public static Transform GetFlip(FlipObject flip)
@@ -819,8 +819,8 @@ namespace Symedor.SharedRhino
             var tr = Transform.Identity;
             if (flip == default) return tr;
             // Flipping both axes, or neither, gives identity.
-            if (flip.X && !flip.Y) tr = Transform.Mirror(new Plane(new Point3d(0.0, 0.0, 0.0), new Vector3d(1.0, 0.0, 0.0)));
-            else if (!flip.X && flip.Y) tr = Transform.Mirror(new Plane(new Point3d(0.0, 0.0, 0.0), new Vector3d(0.0, 1.0, 0.0)));
+            if (flip.X && !flip.Y) tr = Transform.Mirror(new Plane(Point3d.Origin, Vector3d.XAxis));
+            else if (!flip.X && flip.Y) tr = Transform.Mirror(new Plane(Point3d.Origin, Vector3d.YAxis));
             return tr;
         }
         #endregion

@@ -205,7 +205,7 @@ namespace Symedor.SharedRhino
                                 if (!SpatialUtils.Utils.Equals(
                                     scaleFactor, 1.0, 0.001))
                                 {
-                                    mesh.Transform(Rhino.Geometry.Transform.Scale(new Point3d(0.0, 0.0, 0.0),
+                                    mesh.Transform(Rhino.Geometry.Transform.Scale(Point3d.Origin,
                                          scaleFactor));
                                 }
                             }

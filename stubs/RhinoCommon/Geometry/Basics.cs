@@ -59,6 +59,8 @@ namespace Rhino.Geometry
 
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 
+        public static Vector3d XAxis => new Vector3d(1, 0, 0);
+        public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 
         // +1 same direction, -1 opposite, 0 otherwise, within one degree.
